@@ -5,6 +5,22 @@ namespace MemoInk.Views
 {
     public partial class OtherUserProfilePage : ContentPage
     {
+        private StackLayout ProfileStackLayout;
+        private Button PreviousButton;
+        private Button NextButton;
+
+        // Loads the template of a published topic
+        private sealed class cz
+        {
+            public object[] parentValues;
+            public OtherUserProfilePage root;
+
+            public object LoadDataTemplate()
+            {
+                return root.CreateFolderItemTemplate().CreateContent();
+            }
+        }
+
         private void InitializeComponent()
         {
             var frameBackgroundColor = new Color(1, 1, 1, 1);

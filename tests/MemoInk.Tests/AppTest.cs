@@ -1,0 +1,77 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using Host;
+using MemoInk;
+using Xamarin.Forms.StandIn;
+using Xunit;
+using YourNamespace;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MemoInk.Tests
+{
+    // Each test starts the app as the user would, against the stand-in server, and uses the screen's controls by their text.
+    public abstract class AppTest : IDisposable
+    {
+        static AppTest()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            FirebaseServer.Server.Start(port);
+            Environment.SetEnvironmentVariable("FIREBASE_DATABASE_EMULATOR_HOST", "127.0.0.1:" + port);
+            Environment.SetEnvironmentVariable("FIREBASE_STORAGE_EMULATOR_HOST", "127.0.0.1:" + port);
+        }
+
+        protected AppTest()
+        {
+            Question.Pending.Clear();
+            UiThread.Errors.Clear();
+            UiThread.Run(() => new App());
+        }
+
+        protected static FirebaseHelper Database { get; } = new FirebaseHelper();
+        protected static Screen Shown => Screen.Read();
+        protected static Xamarin.Forms.Page TopPage => Screen.TopPage;
+        protected static string NewName(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
+
+        protected static void Use(string text, string input = "")
+        {
+            var screen = Shown;
+            var control = screen.Controls.FirstOrDefault(c => c.Text.Contains(text)) ?? throw new Xunit.Sdk.XunitException($"No control '{text}' on:\n{screen}");
+            UiThread.Run(() => control.Use(input));
+        }
+
+        protected static void Type(string placeholder, string text) => Use($"'{placeholder}'", text);
+
+        // Answers the alert, prompt or picker on screen, after checking its message.
+        protected static void Answer(string answer, string message = null)
+        {
+            var question = Question.Pending.FirstOrDefault() ?? throw new Xunit.Sdk.XunitException($"No question on:\n{Shown}");
+            if (message != null)
+                Assert.Equal(message, question.Message);
+            UiThread.Run(() => question.Answer(answer));
+        }
+
+        protected static void Register(string username, string password)
+        {
+            Use("Create an Account");
+            Type("Username", username);
+            Type("Password", password);
+            Use("Create Account");
+            Answer("OK", "User registered successfully");
+        }
+
+        protected static void Login(string username, string password)
+        {
+            Type("Username", username);
+            Type("Password", password);
+            Use("Login");
+        }
+
+        public void Dispose() => Assert.Empty(UiThread.Errors);
+    }
+}
