@@ -107,21 +107,21 @@ namespace Host
                 Walk(child, inTappable);
         }
 
-        // The visible texts inside an element, or its images when it has no text.
+        // The visible texts inside an element (not inside the tappable elements within it), or its images when it has no text.
         static string Summary(Element element)
         {
-            var visible = Descendants(element).ToList();
+            var visible = Descendants(element, element).ToList();
             var texts = visible.OfType<Label>().Select(Text).Where(text => text != "").ToList();
             return texts.Count > 0 ? string.Join(" | ", texts) : string.Join(" | ", visible.OfType<Image>().Select(image => "image " + image.Source));
         }
 
-        static IEnumerable<Element> Descendants(Element element)
+        static IEnumerable<Element> Descendants(Element element, Element top)
         {
-            if (element is VisualElement visual && !visual.IsVisible)
+            if (element is VisualElement visual && !visual.IsVisible || element != top && element is View view && view.GestureRecognizers.Count > 0)
                 yield break;
             yield return element;
             foreach (var child in element.LogicalChildren)
-                foreach (var descendant in Descendants(child))
+                foreach (var descendant in Descendants(child, top))
                     yield return descendant;
         }
 

@@ -241,6 +241,13 @@ namespace Xamarin.Forms
         public override string ToString() => Uri?.ToString();
     }
 
+    public class DatePicker : View
+    {
+        public Color TextColor { get => Get<Color>(); set => Set(value); }
+        public string FontFamily { get => Get<string>(); set => Set(value); }
+        public double FontSize { get => Get(14d); set => Set(value); }
+    }
+
     public class BoxView : View
     {
         public Color Color { get => Get<Color>(); set => Set(value); }
