@@ -1,9 +1,11 @@
 using System;
 using System.Linq;
+using System.Net.Http;
 using System.Net;
 using System.Net.Sockets;
 using Host;
 using MemoInk;
+using MemoInk.Models;
 using Xamarin.Forms.StandIn;
 using Xunit;
 using YourNamespace;
@@ -15,6 +17,8 @@ namespace MemoInk.Tests
     // Each test starts the app as the user would, against the stand-in server, and uses the screen's controls by their text.
     public abstract class AppTest : IDisposable
     {
+        static readonly string Server;
+
         static AppTest()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -22,6 +26,7 @@ namespace MemoInk.Tests
             var port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             FirebaseServer.Server.Start(port);
+            Server = "http://127.0.0.1:" + port;
             Environment.SetEnvironmentVariable("FIREBASE_DATABASE_EMULATOR_HOST", "127.0.0.1:" + port);
             Environment.SetEnvironmentVariable("FIREBASE_STORAGE_EMULATOR_HOST", "127.0.0.1:" + port);
         }
@@ -30,6 +35,7 @@ namespace MemoInk.Tests
         {
             Question.Pending.Clear();
             UiThread.Errors.Clear();
+            new HttpClient().DeleteAsync(Server + "/.json").Wait();
             UiThread.Run(() => new App());
         }
 
@@ -71,6 +77,25 @@ namespace MemoInk.Tests
             Type("Password", password);
             Use("Login");
         }
+
+        // Logs in a new user, as the user would.
+        protected static UserModel SignIn(string username)
+        {
+            Register(username, "secret#123");
+            Login(username, "secret#123");
+            return Database.GetUserByUsernameAsync(username).Result;
+        }
+
+        protected static ItemModel SaveTopic(string text, int userId, DateTime date, string authorizedUsernames = "[]")
+        {
+            var item = new ItemModel { Id = new Random().Next(1, int.MaxValue), UserId = userId, Text = text, Date = date, AuthorizedUsernames = authorizedUsernames };
+            Database.SaveItemAsync(item).Wait();
+            return item;
+        }
+
+        protected static string[] Topics => Shown.Controls.Select(c => c.Text).Where(t => t.StartsWith("tap: ") && t.Contains("Created on")).Select(t => t.Substring(5, t.IndexOf(" | ") - 5)).ToArray();
+
+        protected static bool Enabled(string button) => !Shown.Controls.Single(c => c.Text.StartsWith("button: " + button)).Text.EndsWith("(disabled)");
 
         public void Dispose() => Assert.Empty(UiThread.Errors);
     }

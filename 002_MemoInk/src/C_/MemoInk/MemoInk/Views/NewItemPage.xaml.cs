@@ -97,7 +97,7 @@ namespace MemoInk.Views
 
             foreach (var user in filteredUsers)
             {
-                items.Add(new { IsSelectionItem = true, IsButtonsItem = false, IsSelected = user.IsSelected, Username = user.Username });
+                items.Add(new { IsSelectionItem = true, IsButtonsItem = false, IsSelected = user.IsSelected, Username = user.Username, User = user });
             }
 
             items.Add(new { IsSelectionItem = false, IsButtonsItem = true, IsSelected = false, Username = string.Empty });
