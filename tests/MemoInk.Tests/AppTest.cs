@@ -93,6 +93,23 @@ namespace MemoInk.Tests
             return item;
         }
 
+        // Signs in a new user and opens a topic of theirs.
+        protected static UserModel OpenOwnTopic(string text)
+        {
+            var user = SignIn(NewName("own"));
+            SaveTopic(text, user.Id, DateTime.Now);
+            Use("button: Home");
+            Use("tap: " + text);
+            return user;
+        }
+
+        // What the stand-in storage holds at a download URL, or null.
+        protected static byte[] Stored(string downloadUrl)
+        {
+            var response = new HttpClient().GetAsync(Server + new Uri(downloadUrl).PathAndQuery).Result;
+            return response.IsSuccessStatusCode ? response.Content.ReadAsByteArrayAsync().Result : null;
+        }
+
         protected static string[] Topics => Shown.Controls.Select(c => c.Text).Where(t => t.StartsWith("tap: ") && t.Contains("Created on")).Select(t => t.Substring(5, t.IndexOf(" | ") - 5)).ToArray();
 
         protected static bool Enabled(string button) => !Shown.Controls.Single(c => c.Text.StartsWith("button: " + button)).Text.EndsWith("(disabled)");
