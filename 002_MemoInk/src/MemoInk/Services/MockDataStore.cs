@@ -33,6 +33,7 @@ namespace MemoInk.Services
 
         public async Task<bool> DeleteItemAsync(string id)
         {
+            items.RemoveAll((ItemModel arg) => arg.Id.ToString() == id);
             return await Task.FromResult(true);
         }
 

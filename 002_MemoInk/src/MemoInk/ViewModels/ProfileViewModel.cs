@@ -172,7 +172,10 @@ namespace MemoInk.ViewModels
             bool passwordChanged = await _firebaseHelper.UpdateUserPasswordAsync(CurrentUser.Id, newPassword);
 
             if (passwordChanged)
+            {
+                CurrentUser.Password = newPassword;
                 await Application.Current.MainPage.DisplayAlert("Success", "Password changed successfully.", "OK");
+            }
             else
                 await Application.Current.MainPage.DisplayAlert("Error", "There was a problem changing the password.", "OK");
         }
