@@ -138,13 +138,7 @@ namespace Xamarin.Forms
 
     public sealed class TextChangedEventArgs : EventArgs
     {
-        public TextChangedEventArgs(string oldTextValue, string newTextValue)
-        {
-            OldTextValue = oldTextValue;
-            NewTextValue = newTextValue;
-        }
-        public string OldTextValue { get; }
-        public string NewTextValue { get; }
+        public TextChangedEventArgs(string oldTextValue, string newTextValue) { }
     }
 
     public abstract class InputView : View
@@ -313,15 +307,8 @@ namespace Xamarin.Forms
 
     public sealed class ItemTappedEventArgs : EventArgs
     {
-        public ItemTappedEventArgs(object group, object item, int itemIndex)
-        {
-            Group = group;
-            Item = item;
-            ItemIndex = itemIndex;
-        }
-        public object Group { get; }
+        public ItemTappedEventArgs(object group, object item, int itemIndex) => Item = item;
         public object Item { get; }
-        public int ItemIndex { get; }
     }
 
     public class ListView : ItemsView
@@ -356,8 +343,7 @@ namespace Xamarin.Forms
 
     public sealed class TappedEventArgs : EventArgs
     {
-        public TappedEventArgs(object parameter) => Parameter = parameter;
-        public object Parameter { get; }
+        public TappedEventArgs(object parameter) { }
     }
 
     public sealed class TapGestureRecognizer : GestureRecognizer

@@ -48,12 +48,7 @@ namespace Xamarin.Forms
 
     public sealed class RelativeBindingSource
     {
-        public RelativeBindingSource(RelativeBindingSourceMode mode, Type ancestorType = null, int ancestorLevel = 1)
-        {
-            Mode = mode;
-            AncestorType = ancestorType;
-        }
-        public RelativeBindingSourceMode Mode { get; }
+        public RelativeBindingSource(RelativeBindingSourceMode mode, Type ancestorType = null, int ancestorLevel = 1) => AncestorType = ancestorType;
         public Type AncestorType { get; }
     }
 

@@ -21,7 +21,6 @@ namespace Xamarin.Essentials
     {
         readonly string name;
         DevicePlatform(string name) => this.name = name;
-        public override string ToString() => name;
         public static DevicePlatform Android { get; } = new DevicePlatform(nameof(Android));
         public static DevicePlatform iOS { get; } = new DevicePlatform(nameof(iOS));
         public static DevicePlatform macOS { get; } = new DevicePlatform(nameof(macOS));
@@ -31,8 +30,7 @@ namespace Xamarin.Essentials
 
     public class FilePickerFileType
     {
-        public FilePickerFileType(IDictionary<DevicePlatform, IEnumerable<string>> fileTypes) => FileTypes = fileTypes;
-        IDictionary<DevicePlatform, IEnumerable<string>> FileTypes { get; }
+        public FilePickerFileType(IDictionary<DevicePlatform, IEnumerable<string>> fileTypes) { }
     }
 
     public class PickOptions
@@ -41,16 +39,12 @@ namespace Xamarin.Essentials
         public FilePickerFileType FileTypes { get; set; }
     }
 
-    public class MediaPickerOptions
-    {
-        public string Title { get; set; }
-    }
+    public class MediaPickerOptions { }
 
     public class FileResult
     {
         public FileResult(string fullPath) => FullPath = fullPath;
         public string FullPath { get; }
-        public string FileName => Path.GetFileName(FullPath);
         public Task<Stream> OpenReadAsync() => Task.FromResult<Stream>(File.OpenRead(FullPath));
     }
 
@@ -63,6 +57,6 @@ namespace Xamarin.Essentials
     public static class MediaPicker
     {
         public static Task<FileResult> PickPhotoAsync(MediaPickerOptions options = null)
-            => Question.Ask("Pick", options?.Title ?? "Pick a photo", null, new string[0], path => string.IsNullOrEmpty(path) ? null : new FileResult(path));
+            => Question.Ask("Pick", "Pick a photo", null, new string[0], path => string.IsNullOrEmpty(path) ? null : new FileResult(path));
     }
 }

@@ -61,7 +61,7 @@ namespace Xamarin.Forms.StandIn
             return result;
         }
 
-        public static void WaitUntilSettled(int timeoutMilliseconds = 30000)
+        static void WaitUntilSettled(int timeoutMilliseconds = 30000)
         {
             var clock = Stopwatch.StartNew();
             for (var quiet = 0; quiet < 3; quiet = Settled ? quiet + 1 : 0)

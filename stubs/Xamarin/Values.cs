@@ -58,7 +58,6 @@ namespace Xamarin.Forms
     {
         readonly string name;
         LayoutOptions(string name) => this.name = name;
-        public override string ToString() => name;
 
         public static readonly LayoutOptions Start = new LayoutOptions(nameof(Start));
         public static readonly LayoutOptions Center = new LayoutOptions(nameof(Center));
@@ -89,7 +88,6 @@ namespace Xamarin.Forms
 
     public sealed class Keyboard
     {
-        public static Keyboard Default { get; } = new Keyboard();
         public static Keyboard Text { get; } = new Keyboard();
     }
 
