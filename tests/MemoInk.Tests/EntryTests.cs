@@ -49,7 +49,7 @@ namespace MemoInk.Tests
 
             var entry = Database.GetEntriesForTopicAsync("Photos").Result.Single();
             Assert.Equal(new byte[] { 1, 2, 3 }, Stored(entry.ImagePath));
-            Use("tap: image " + entry.ImagePath);
+            Use("tap: image");
             Use("Close");
             Assert.IsType<ItemDetailPage>(TopPage);
         }
