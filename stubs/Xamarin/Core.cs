@@ -81,8 +81,6 @@ namespace Xamarin.Forms
                 binding.Apply();
         }
 
-        public object GetValue(BindableProperty property) => values.TryGetValue(property.PropertyName, out var value) ? value : null;
-        public void SetValue(BindableProperty property, object value) => SetValueCore(property.PropertyName, value);
         public void SetBinding(BindableProperty targetProperty, BindingBase binding) => SetBinding(targetProperty.PropertyName, (Binding)binding);
 
         internal void SetBinding(string name, Binding binding)

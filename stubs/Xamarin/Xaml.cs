@@ -185,7 +185,10 @@ namespace Xamarin.Forms.Xaml
                 if (key == "Source")
                     binding.Source = Markup(value);
                 else
-                    typeof(Binding).GetProperty(key).SetValue(binding, ConvertTo(value.Trim('\''), typeof(Binding).GetProperty(key).PropertyType));
+                {
+                    var property = typeof(Binding).GetProperty(key);
+                    property.SetValue(binding, ConvertTo(value.Trim('\''), property.PropertyType));
+                }
             }
             return binding;
         }
