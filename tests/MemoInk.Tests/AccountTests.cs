@@ -22,7 +22,8 @@ namespace MemoInk.Tests
 
             Assert.IsType<LoginPage>(TopPage);
             var user = Database.GetUserByUsernameAsync(name).Result;
-            Assert.Equal("secret#123", user.Password);
+            Assert.NotEqual("secret#123", user.Password);
+            Assert.True(BCrypt.Net.BCrypt.Verify("secret#123", user.Password));
             Assert.Equal(user.Id, Database.GetUserByIdAsync(user.Id).Result.Id);
         }
 
@@ -73,6 +74,18 @@ namespace MemoInk.Tests
             Login(name, "secret#124");
             Answer("OK", "Invalid username or password");
             Assert.IsType<LoginPage>(TopPage);
+        }
+
+        [Fact]
+        public void UserSavedInPlainTextStillLogsIn()
+        {
+            var name = NewName("plain");
+            Database.UpdateUserAsync(new Models.UserModel { Id = 7, Username = name, Password = "secret#123" }).Wait();
+
+            Login(name, "secret#124");
+            Answer("OK", "Invalid username or password");
+            Login(name, "secret#123");
+            Assert.IsType<Home>(TopPage);
         }
     }
 }

@@ -33,6 +33,7 @@ namespace MemoInk.Tests
             var entry = Database.GetEntriesForTopicAsync("Diary").Result.Single(e => e.Title == "Entry two");
             Assert.Equal(("Some words", user.Username), (entry.Description, entry.Author));
             Assert.NotEqual(0, entry.Id);
+            Assert.Equal("Entry two", Database.GetEntryByIdAsync(entry.Id).Result.Title);
         }
 
         [Fact]
@@ -99,6 +100,34 @@ namespace MemoInk.Tests
             Assert.DoesNotContain(Shown.Controls, c => c.Text.StartsWith("check box"));
             var item = Database.GetItemsAsync().Result.Single();
             Assert.Equal(new[] { other }, JsonConvert.DeserializeObject<List<string>>(item.AuthorizedUsernames));
+        }
+
+        [Fact]
+        public void PermissionTicksOutliveSearchAndCancel()
+        {
+            var ann = NewName("ann");
+            var ben = NewName("ben");
+            Register(ann, "secret#123");
+            Register(ben, "secret#123");
+            OpenOwnTopic("Kept");
+            static string[] Saved() => JsonConvert.DeserializeObject<string[]>(Database.GetItemsAsync().Result.Single().AuthorizedUsernames);
+
+            Use("Edit Topic Settings");
+            Use("check box [ ] " + ann);
+            Use("'Search users...'", ben);
+            Use("check box [ ] " + ben);
+            Use("button: Save");
+            Answer("OK", "User permissions updated successfully");
+            Assert.Equal(new[] { ann, ben }, Saved());
+            Use("Edit Topic Settings");
+            Use("check box [x] " + ben);
+            Use("button: Cancel");
+            Use("Edit Topic Settings");
+            Use("'Search users...'", "");
+            Assert.Contains(Shown.Controls, c => c.Text == "check box [x] " + ben);
+            Use("button: Save");
+            Answer("OK", "User permissions updated successfully");
+            Assert.Equal(new[] { ann, ben }, Saved());
         }
 
         [Fact]

@@ -68,13 +68,16 @@ namespace MemoInk.Tests
         {
             var other = SaveUser(NewName("other"));
             SaveTopic("T open", other.Id, DateTime.Now);
-            SaveTopic("T too", other.Id, DateTime.Now);
+            SaveTopic("T too", other.Id, DateTime.Now, "");
             SignIn(NewName("me"));
             OpenProfileOf(other.Username);
 
             Assert.Equal(new[] { "T open", "T too" }, ProfileTopics);
             Use("tap: T open");
             Assert.Equal("T open", Assert.IsType<ItemDetailPage>(TopPage).Item.Text);
+            OpenProfileOf(other.Username);
+            Use("tap: T too");
+            Assert.Equal("T too", Assert.IsType<ItemDetailPage>(TopPage).Item.Text);
         }
 
         [Fact]

@@ -43,6 +43,13 @@ namespace MemoInk.Tests
             Type("Name", "Ann Lee");
             Type("Description", "Hello");
             Assert.Equal(("Ann Lee", "Hello"), (Saved(user).FullName, Saved(user).UserDescription));
+            var fields = Shown.Controls;
+            UiThread.Run(() =>
+            {
+                fields.Single(c => c.Text.Contains("'Birthday'")).Use("1 May");
+                fields.Single(c => c.Text.Contains("'Gender'")).Use("F");
+            });
+            Assert.Equal(("1 May", "F"), (Saved(user).Birthday, Saved(user).Gender));
             Use("Private");
             Assert.True(Saved(user).IsPrivate);
             Use("Public");
@@ -58,7 +65,8 @@ namespace MemoInk.Tests
             ChangePassword("secret#123", "better#456");
             Answer("OK", "Password changed successfully.");
             Type("Location", "Oslo");
-            Assert.Equal(("better#456", "Oslo"), (Saved(user).Password, Saved(user).Country));
+            Assert.Equal("Oslo", Saved(user).Country);
+            Assert.True(BCrypt.Net.BCrypt.Verify("better#456", Saved(user).Password));
             Use("LOGOUT");
             Login(user.Username, "better#456");
             Assert.IsType<Home>(TopPage);
@@ -82,7 +90,7 @@ namespace MemoInk.Tests
             Use("button: Settings");
             Use("LOGOUT");
 
-            Assert.IsType<LoginPage>(TopPage);
+            Assert.IsType<LoginPage>(Assert.Single(TopPage.Navigation.NavigationStack));
             Assert.Equal(0, Preferences.Get("UserID", 0));
             Assert.Equal("", Preferences.Get("Username", ""));
         }
@@ -120,7 +128,7 @@ namespace MemoInk.Tests
             Answer("OK", "The current password you entered is incorrect.");
             ChangePassword("secret#123", "weak#1");
             Answer("OK", "Password must be at least 8 characters long and contain at least one symbol.");
-            Assert.Equal("secret#123", Saved(user).Password);
+            Assert.True(BCrypt.Net.BCrypt.Verify("secret#123", Saved(user).Password));
         }
 
         [Fact]
@@ -145,6 +153,7 @@ namespace MemoInk.Tests
             for (var i = 0; i < 11; i++)
                 SaveTopic("T" + i, user.Id, DateTime.Now, i == 0 ? "[\"" + user.Username + "\"]" : "[]");
             var viewModel = UiThread.Run(() => new ProfileViewModel());
+            Assert.Equal(10, viewModel.UserItems.Count);
             UiThread.Run(() => viewModel.LoadUserItems());
 
             Assert.Equal(10, viewModel.UserItems.Count);

@@ -27,7 +27,7 @@ namespace MemoInk.Tests
         {
             var user = SignIn(NewName("del"));
             SaveTopic("Mine", user.Id, DateTime.Now);
-            SaveTopic("Other", 1, DateTime.Now.AddDays(-1));
+            var other = SaveTopic("Other", 1, DateTime.Now.AddDays(-1));
             Database.SaveEntryAsync(new EntryModel { Id = 1, Title = "In mine", TopicName = "Mine" }).Wait();
             Database.SaveEntryAsync(new EntryModel { Id = 2, Title = "In other", TopicName = "Other" }).Wait();
             Use("Home");
@@ -38,6 +38,8 @@ namespace MemoInk.Tests
             Assert.Equal(new[] { "Other" }, Topics);
             Assert.Equal(new[] { "Other" }, Database.GetItemsAsync().Result.Select(i => i.Text));
             Assert.Equal(new[] { "In other" }, Database.GetEntriesAsync().Result.Select(e => e.Title));
+            Database.DeleteItemAsync(other.Id).Wait();
+            Assert.Empty(Database.GetItemsAsync().Result);
         }
 
         [Fact]
@@ -79,6 +81,7 @@ namespace MemoInk.Tests
             var item = Database.GetItemsAsync().Result.Single();
             Assert.Equal(user.Id, item.UserId);
             Assert.NotEqual(0, item.Id);
+            Assert.Equal("Plans", Database.GetItemByIdAsync(item.Id).Result.Text);
             Assert.Equal(new[] { other }, JsonConvert.DeserializeObject<List<string>>(item.AuthorizedUsernames));
         }
 

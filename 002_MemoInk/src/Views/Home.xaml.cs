@@ -254,7 +254,7 @@ namespace MemoInk.Views
             try
             {
                 string currentUsername = Preferences.Get("Username", string.Empty);
-                var authorizedUsernames = JsonConvert.DeserializeObject<List<string>>(item.AuthorizedUsernames);
+                var authorizedUsernames = JsonConvert.DeserializeObject<List<string>>(item.AuthorizedUsernames) ?? new List<string>();
 
                 if (authorizedUsernames.Count == 0 || authorizedUsernames.Contains(currentUsername))
                 {

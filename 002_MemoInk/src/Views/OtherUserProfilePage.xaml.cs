@@ -266,7 +266,7 @@ namespace MemoInk.Views
         {
             string currentUsername = Preferences.Get("Username", string.Empty);
 
-            var authorizedUsernames = JsonConvert.DeserializeObject<List<string>>(item.AuthorizedUsernames);
+            var authorizedUsernames = JsonConvert.DeserializeObject<List<string>>(item.AuthorizedUsernames) ?? new List<string>();
             if (authorizedUsernames.Count == 0 || authorizedUsernames.Contains(currentUsername))
                 await Navigation.PushAsync(new ItemDetailPage(item));
             else

@@ -46,6 +46,7 @@ namespace MemoInk.Views
             base.OnAppearing();
 
             await Task.Delay(100); // Add a small delay
+            await ((ProfileViewModel)BindingContext).LoadingTask;
 
             await LoadUserItems(); // Load data again when the page becomes visible
         }
@@ -286,7 +287,7 @@ namespace MemoInk.Views
         private async void NavigateToItemDetailPage(ItemModel item)
         {
             var currentUsername = Preferences.Get("Username", string.Empty);
-            var authorizedUsernames = JsonConvert.DeserializeObject<List<string>>(item.AuthorizedUsernames);
+            var authorizedUsernames = JsonConvert.DeserializeObject<List<string>>(item.AuthorizedUsernames) ?? new List<string>();
             if (authorizedUsernames.Count == 0 || authorizedUsernames.Contains(currentUsername))
                 await Navigation.PushAsync(new ItemDetailPage(item));
             else 

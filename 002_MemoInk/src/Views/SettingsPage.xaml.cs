@@ -43,7 +43,7 @@ namespace MemoInk.Views
             Preferences.Remove("UserID");
             Preferences.Remove("Username");
 
-            await Navigation.PushAsync(new LoginPage());
+            await Shell.Current.GoToAsync("//LoginPage");
         }
 
         private async void OnDeleteButtonClicked(object sender, EventArgs e)

@@ -82,10 +82,18 @@ namespace YourNamespace
 
         public async Task DeleteItemAsync(int id)
         {
-            await firebaseClient
-                        .Child("Items")
-                        .Child(id.ToString())
-                        .DeleteAsync();
+            var items = await firebaseClient
+                .Child("Items")
+                .OnceAsync<ItemModel>();
+
+            var itemToDelete = items.FirstOrDefault(i => i.Object.Id == id);
+            if (itemToDelete != null)
+            {
+                await firebaseClient
+                            .Child("Items")
+                            .Child(itemToDelete.Key)
+                            .DeleteAsync();
+            }
         }
 
         public async Task<List<ItemModel>> GetItemsAsync()
@@ -106,7 +114,15 @@ namespace YourNamespace
                 .OnceAsync<UserModel>();
 
             return users.Select(user => user.Object)
-                       .FirstOrDefault(u => u.Password == password);
+                       .FirstOrDefault(u => PasswordMatches(password, u.Password));
+        }
+
+        // Passwords are stored as BCrypt hashes; one stored in plain text before that still matches itself
+        public static bool PasswordMatches(string password, string storedPassword)
+        {
+            return storedPassword != null && storedPassword.StartsWith("$2")
+                ? BCrypt.Net.BCrypt.Verify(password, storedPassword)
+                : password == storedPassword;
         }
 
         public async Task DeleteUserAsync(string username)
@@ -165,10 +181,11 @@ namespace YourNamespace
 
         public async Task<EntryModel> GetEntryByIdAsync(int entryId)
         {
-            return await firebaseClient
+            var entries = await firebaseClient
                 .Child("Entries")
-                .Child(entryId.ToString())
-                .OnceSingleAsync<EntryModel>();
+                .OnceAsync<EntryModel>();
+
+            return entries.FirstOrDefault(e => e.Object.Id == entryId)?.Object;
         }
 
 
@@ -179,9 +196,8 @@ namespace YourNamespace
                 var user = await GetUserByIdAsync(userId);
                 if (user != null)
                 {
-                    user.Password = newPassword;
-                    await UpdateUserAsync(user);
-                    return true;
+                    user.Password = BCrypt.Net.BCrypt.HashPassword(newPassword);
+                    return await UpdateUserAsync(user);
                 }
                 return false;
             }
@@ -193,10 +209,11 @@ namespace YourNamespace
 
         public async Task<ItemModel> GetItemByIdAsync(int itemId)
         {
-            return await firebaseClient
+            var items = await firebaseClient
                 .Child("Items")
-                .Child(itemId.ToString())
-                .OnceSingleAsync<ItemModel>();
+                .OnceAsync<ItemModel>();
+
+            return items.FirstOrDefault(i => i.Object.Id == itemId)?.Object;
         }
 
         public async Task<List<EntryModel>> GetEntriesAsync()

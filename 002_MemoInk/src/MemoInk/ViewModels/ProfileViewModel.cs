@@ -21,6 +21,7 @@ namespace MemoInk.ViewModels
         private const int ItemsPerPage = 10;
         private List<ItemModel> _allItems;
         private bool _isSaving;
+        private bool _changedWhileSaving;
         public string CurrentUsername => CurrentUser?.Username ?? string.Empty;
         public int CurrentUserId => CurrentUser?.Id ?? 0;
 
@@ -30,6 +31,7 @@ namespace MemoInk.ViewModels
         public ICommand SaveCommand { get; private set; }
         public ICommand SetProfileImageCommand { get; private set; }
         public ICommand LoadUserCommand { get; }
+        public Task LoadingTask { get; }
         public bool IsUsernameValid { get; set; }
         public Color UsernameTextColor { get; set; }
 
@@ -95,8 +97,7 @@ namespace MemoInk.ViewModels
         {
             LoadAuthorizedUsernamesList();
             _firebaseHelper = new FirebaseHelper();
-            LoadUserData();
-            LoadUserItems();
+            LoadingTask = LoadUserDataAndItems();
 
             //Creating Command's for each button (Not Private or Public as this is binded by Boolean Value)
             SaveCommand = new Command(async () => await SaveChanges());
@@ -148,7 +149,7 @@ namespace MemoInk.ViewModels
                 maxLength: 20,
                 keyboard: Keyboard.Text);
 
-            if (string.IsNullOrWhiteSpace(currentPassword) || currentPassword != CurrentUser.Password)
+            if (string.IsNullOrWhiteSpace(currentPassword) || !FirebaseHelper.PasswordMatches(currentPassword, CurrentUser.Password))
             {
                 await Application.Current.MainPage.DisplayAlert("Error", "The current password you entered is incorrect.", "OK");
                 return;
@@ -173,7 +174,7 @@ namespace MemoInk.ViewModels
 
             if (passwordChanged)
             {
-                CurrentUser.Password = newPassword;
+                CurrentUser.Password = BCrypt.Net.BCrypt.HashPassword(newPassword);
                 await Application.Current.MainPage.DisplayAlert("Success", "Password changed successfully.", "OK");
             }
             else
@@ -283,7 +284,7 @@ namespace MemoInk.ViewModels
         {
             //When clicking a item page, the item will first get Authorized users (as this is secure) and check if the user is part of it.
             string username = Preferences.Get("Username", string.Empty);
-            List<string> authorizedUsernames = JsonConvert.DeserializeObject<List<string>>(item.AuthorizedUsernames);
+            List<string> authorizedUsernames = JsonConvert.DeserializeObject<List<string>>(item.AuthorizedUsernames) ?? new List<string>();
 
             if (authorizedUsernames.Contains(username))
                 NavigateToDetailPageAction?.Invoke(item);
@@ -315,6 +316,20 @@ namespace MemoInk.ViewModels
             catch (Exception ex)
             {
                 System.Diagnostics.Debug.WriteLine("Error in SetProfileImage: " + ex.Message);
+            }
+        }
+
+        //Loads the user, then their items
+        private async Task LoadUserDataAndItems()
+        {
+            try
+            {
+                await LoadUserData();
+                await LoadUserItems();
+            }
+            catch (Exception ex)
+            {
+                await Application.Current.MainPage.DisplayAlert("Error", "Failed to load the profile: " + ex.Message, "OK");
             }
         }
 
@@ -387,6 +402,10 @@ namespace MemoInk.ViewModels
             {
                 await SaveChangesAsync();
             }
+            else
+            {
+                _changedWhileSaving = true;
+            }
         }
 
         private async Task SaveChangesAsync()
@@ -396,7 +415,12 @@ namespace MemoInk.ViewModels
             try
             {
                 _isSaving = true;
-                await _firebaseHelper.UpdateUserAsync(CurrentUser);
+                do
+                {
+                    _changedWhileSaving = false;
+                    await _firebaseHelper.UpdateUserAsync(CurrentUser);
+                }
+                while (_changedWhileSaving);
             }
             catch (Exception ex)
             {

@@ -54,7 +54,7 @@ namespace MemoInk.Views
                 {
                     Id = generatedId,
                     Username = username,
-                    Password = password,
+                    Password = BCrypt.Net.BCrypt.HashPassword(password),
                 };
 
                 await _firebaseHelper.UpdateUserAsync(user);

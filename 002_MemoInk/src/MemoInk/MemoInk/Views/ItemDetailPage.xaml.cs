@@ -702,7 +702,7 @@ namespace MemoInk.Views
             try
             {
                 var users = await _firebaseHelper.GetUsersAsync();
-                var authorizedUsers = JsonConvert.DeserializeObject<List<string>>(_item.AuthorizedUsernames);
+                var authorizedUsers = JsonConvert.DeserializeObject<List<string>>(_item.AuthorizedUsernames) ?? new List<string>();
                 originalAuthorizedUsers = new List<string>(authorizedUsers);
 
                 Users.Clear();
@@ -736,7 +736,8 @@ namespace MemoInk.Views
                     IsUserItem = true,
                     IsButtonsItem = false,
                     IsSelected = user.IsSelected,
-                    Username = user.Username
+                    Username = user.Username,
+                    User = user
                 });
             }
 
@@ -761,14 +762,14 @@ namespace MemoInk.Views
         {
             try
             {
-                var currentItems = usersListView.ItemsSource.Cast<UserViewModel>();
-                var selectedUsers = currentItems
-                    .Where(item => item.IsUserItem && item.IsSelected)
-                    .Select(item => item.Username)
+                var selectedUsers = Users
+                    .Where(user => user.IsSelected)
+                    .Select(user => user.Username)
                     .ToList();
 
                 _item.AuthorizedUsernames = JsonConvert.SerializeObject(selectedUsers);
                 await _firebaseHelper.UpdateItemAsync(_item);
+                originalAuthorizedUsers = selectedUsers;
                 topicSettingsPanel.IsVisible = false;
                 MessagingCenter.Send(this, "UpdateTopic", _item);
 

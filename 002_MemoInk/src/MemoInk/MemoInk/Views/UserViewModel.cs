@@ -1,3 +1,5 @@
+using MemoInk.Models;
+
 namespace MemoInk.Views
 {
     // One row of the topic permissions list: a user with a check box, or the row of Save / Cancel buttons
@@ -7,5 +9,6 @@ namespace MemoInk.Views
         public bool IsButtonsItem { get; set; }
         public bool IsSelected { get; set; }
         public string Username { get; set; }
+        public UserModel User { get; set; }
     }
 }
