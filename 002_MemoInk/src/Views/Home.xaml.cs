@@ -26,7 +26,7 @@ namespace MemoInk.Views
             "img_folder_green.png",
             "img_folder_orange.png",
             "img_folder_pink.png",
-            "img_folder_lightgreen",
+            "img_folder_lightgreen.png",
             "img_folder_purple.png",
             "img_folder_yellow.png"
         };
@@ -286,6 +286,8 @@ namespace MemoInk.Views
                 {
                     await _firebaseHelper.DeleteItemAndEntriesAsync(item.Id);
                     container.Children.Remove(frame);
+                    _totalItemsCount--;
+                    UpdateLatestPaginationButtons();
                     await DisplayAlert("Success", "Topic and all associated entries have been deleted.", "OK");
                 }
             }

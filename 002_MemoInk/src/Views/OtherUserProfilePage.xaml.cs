@@ -30,7 +30,7 @@ namespace MemoInk.Views
             "img_folder_green.png",
             "img_folder_orange.png",
             "img_folder_pink.png",
-            "img_folder_lightgreen",
+            "img_folder_lightgreen.png",
             "img_folder_purple.png",
             "img_folder_yellow.png"
         };

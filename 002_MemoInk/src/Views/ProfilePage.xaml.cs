@@ -28,7 +28,7 @@ namespace MemoInk.Views
         private readonly List<string> AvailableImageSources = new List<string>
         {
             "img_folder_blue.png", "img_folder_red.png", "img_folder_green.png",
-            "img_folder_orange.png", "img_folder_pink.png", "img_folder_lightgreen",
+            "img_folder_orange.png", "img_folder_pink.png", "img_folder_lightgreen.png",
             "img_folder_purple.png", "img_folder_yellow.png"
         };
 
@@ -239,6 +239,8 @@ namespace MemoInk.Views
 
                             // Remove the UI element
                             ProfileStackLayout.Children.Remove(topicFrame);
+                            _totalItemsCount--;
+                            UpdateButtonStates();
 
                             // Show success message
                             await DisplayAlert("Success", "Topic and all associated entries have been deleted.", "OK");

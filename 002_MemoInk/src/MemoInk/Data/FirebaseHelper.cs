@@ -29,13 +29,14 @@ namespace YourNamespace
             try
             {
                 string storagePath = $"images/{Guid.NewGuid()}.png";
-                var stream = File.OpenRead(imagePath);
+                using (var stream = File.OpenRead(imagePath))
+                {
+                    var task = new FirebaseStorage(FirebaseStorageBucket)
+                        .Child(storagePath)
+                        .PutAsync(stream);
 
-                var task = new FirebaseStorage(FirebaseStorageBucket)
-                    .Child(storagePath)
-                    .PutAsync(stream);
-
-                return await task;
+                    return await task;
+                }
             }
             catch (Exception ex)
             {
@@ -282,8 +283,7 @@ namespace YourNamespace
                     user.AuthorizedUsernamesJson = JsonConvert.SerializeObject(currentList);
 
                     // Update the existing user in Firebase
-                    await UpdateUserAsync(user);
-                    return true;
+                    return await UpdateUserAsync(user);
                 }
             }
 

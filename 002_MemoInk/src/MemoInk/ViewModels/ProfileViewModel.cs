@@ -231,6 +231,7 @@ namespace MemoInk.ViewModels
             {
                 var items = await _firebaseHelper.GetItemsByUserIdAsync(ID);
                 _allItems = items;
+                _currentPage = 1;
                 await LoadCurrentPage();
             }
         }
@@ -299,8 +300,9 @@ namespace MemoInk.ViewModels
                 var result = await MediaPicker.PickPhotoAsync();
                 if (result != null)
                 {
-                    var stream = await result.OpenReadAsync();
-                    var imageUrl = await _firebaseHelper.UpdateProfileImageAsync(CurrentUser, stream);
+                    string imageUrl;
+                    using (var stream = await result.OpenReadAsync())
+                        imageUrl = await _firebaseHelper.UpdateProfileImageAsync(CurrentUser, stream);
 
                     if (!string.IsNullOrEmpty(imageUrl))
                     {
@@ -316,6 +318,7 @@ namespace MemoInk.ViewModels
             catch (Exception ex)
             {
                 System.Diagnostics.Debug.WriteLine("Error in SetProfileImage: " + ex.Message);
+                await Application.Current.MainPage.DisplayAlert("Error", "Failed to set the profile image: " + ex.Message, "OK");
             }
         }
 

@@ -31,7 +31,8 @@ namespace MemoInk.Views
                     .Take(20)
                     .ToList();
 
-                UserListView.ItemsSource = randomUsers;
+                if (string.IsNullOrWhiteSpace(UsernameEntry.Text))
+                    UserListView.ItemsSource = randomUsers;
                 UserListView.IsVisible = true;
             }
             catch (Exception)
@@ -48,7 +49,8 @@ namespace MemoInk.Views
                 if (!string.IsNullOrWhiteSpace(searchPhrase))
                 {
                     var users = await _firebaseHelper.SearchUsersAsync(searchPhrase.ToLower());
-                    UserListView.ItemsSource = users;
+                    if (searchPhrase == UsernameEntry.Text)
+                        UserListView.ItemsSource = users;
                 }
                 else
                 {

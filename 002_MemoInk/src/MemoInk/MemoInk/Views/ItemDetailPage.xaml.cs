@@ -41,6 +41,7 @@ namespace MemoInk.Views
         private ObservableCollection<UserModel> FilteredUsers { get; set; } = new ObservableCollection<UserModel>();
         private List<string> originalAuthorizedUsers;
         private DateTime _currentDateTime;
+        private static readonly HttpClient httpClient = new HttpClient();
         public ItemModel Item { get => _item; }
 
         public ICommand AddCommand { get => new Command(AddItem); }
@@ -475,6 +476,8 @@ namespace MemoInk.Views
                         // Delete the entry from database
                         await _firebaseHelper.DeleteEntryAsync(entry.Id);
                         allItems.Remove(itemFrame);
+                        if (currentPage > 1 && (currentPage - 1) * ItemsPerPage >= allItems.Count)
+                            currentPage--;
                         DisplayCurrentPage();
                     }
                 }
@@ -537,7 +540,6 @@ namespace MemoInk.Views
             // If the image is from Firebase URL, download it first
             if (entry.ImagePath.StartsWith("http"))
             {
-                var httpClient = new HttpClient();
                 var imageBytes = await httpClient.GetByteArrayAsync(entry.ImagePath);
 
                 var localImagePath = Path.Combine(
