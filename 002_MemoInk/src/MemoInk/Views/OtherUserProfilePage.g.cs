@@ -10,7 +10,7 @@ namespace MemoInk.Views
         private Button NextButton;
 
         // Loads the template of a published topic
-        private sealed class cz
+        private sealed class ItemTemplateLoader
         {
             public object[] parentValues;
             public OtherUserProfilePage root;
@@ -23,9 +23,9 @@ namespace MemoInk.Views
 
         private void InitializeComponent()
         {
-            var frameBackgroundColor = new Color(1, 1, 1, 1);
+            var frameBackgroundColor = Color.White;
             var primaryTextColor = new Color(0.0784313753247261, 0.3607843220233917, 0.4901960790157318, 1);
-            var secondaryTextColor = new Color(0.43921568989753723, 0.501960813999176, 0.5647059082984924, 1);
+            var secondaryTextColor = Color.SlateGray;
             var borderColor = new Color(0.7882353067398071, 0.7882353067398071, 0.7882353067398071, 1);
             var headerColor = new Color(0.2078431397676468, 0.3490196168422699, 0.6313725709915161, 1);
             var separatorColor = new Color(0.7058823704719543, 0.7058823704719543, 0.7058823704719543, 1);
@@ -255,7 +255,7 @@ namespace MemoInk.Views
             topicsView.SetBinding(ItemsView.ItemsSourceProperty, "UserItems");
 
             var itemTemplate = new DataTemplate();
-            var itemTemplateLoader = new cz();
+            var itemTemplateLoader = new ItemTemplateLoader();
             itemTemplateLoader.parentValues = new object[]
             {
                 itemTemplate, topicsView, ProfileStackLayout, contentStack, scrollView, rootGrid, this
