@@ -206,7 +206,6 @@ namespace MemoInk.Views
             };
 
             userFrame.Content = stackLayout;
-            Frame borderFrame = userFrame;
 
             // Add delete button if the topic belongs to the logged-in user
             if (isUserTopic)
@@ -226,11 +225,10 @@ namespace MemoInk.Views
                     Margin = new Thickness(0, 0, 0, 0)
                 };
 
-                var stackLayoucheck = userFrame.Content as StackLayout; ;
                 var grid = new Grid
                 {
                     VerticalOptions = LayoutOptions.Center,
-                    Children = { stackLayoucheck }
+                    Children = { stackLayout }
                 };
 
                 userFrame.Content = mainGrid;
@@ -240,12 +238,12 @@ namespace MemoInk.Views
                 
 
                 var deleteTapGestureRecognizer = new TapGestureRecognizer();
-                deleteTapGestureRecognizer.Tapped += async (s, e) => await DeleteItem(newItem, borderFrame, ItemsStackLayout);
+                deleteTapGestureRecognizer.Tapped += async (s, e) => await DeleteItem(newItem, userFrame, ItemsStackLayout);
                 deleteLabel.GestureRecognizers.Add(deleteTapGestureRecognizer);
             }
 
-            borderFrame.GestureRecognizers.Add(tapGestureRecognizer);
-            ItemsStackLayout.Children.Add(borderFrame);
+            userFrame.GestureRecognizers.Add(tapGestureRecognizer);
+            ItemsStackLayout.Children.Add(userFrame);
         }
 
 
