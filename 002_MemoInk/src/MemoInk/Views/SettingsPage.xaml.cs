@@ -22,7 +22,7 @@ namespace MemoInk.Views
             BindingContext = _viewModel;
             profileImage.GestureRecognizers.Add(new TapGestureRecognizer
             {
-                Command = ((ProfileViewModel)BindingContext).SetProfileImageCommand
+                Command = _viewModel.SetProfileImageCommand
             });
         }
 
